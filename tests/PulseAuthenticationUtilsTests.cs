@@ -14,11 +14,12 @@ namespace ga
     {
         // Written as the code writes it: Mono caches an opened key by that spelling, and a removal under another keeps it.
         private const string FenteTo = @"Software\\Earth Networks\\FenteTo\\";
-        private static readonly PulseRegistrationStub Stub = new PulseRegistrationStub(18765);
+        private const int Port = 18765;
+        private static readonly PulseRegistrationStub Stub = new PulseRegistrationStub(Port);
 
         public PulseAuthenticationUtilsTests()
         {
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:18765");
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + Port);
         }
 
         [Theory]
